@@ -5,8 +5,6 @@ using System.Text;
 
 namespace GeniusUpdate
 {
-    public delegate void ANT_EVENT_FUNC(Byte Type, short Event);
-
 static class BrarelioANTwrapper
 {
     #region Init-/Closing-funtions

@@ -43,7 +43,7 @@ namespace GeniusUpdate
         {
             if (DUT.GetFirmwareVersion().Equals(FirmwareVersion))
             {
-                UpdateStatus(TEST_RESULT.TEST_INFO, "Firmware version ok", DUT.GetFirmwareVersion());
+                UpdateStatus(TEST_RESULT.FIRMWARE_VERSION_OK, "Firmware version ok", DUT.GetFirmwareVersion());
                 Logger.Instance.Log(SEVERITY.INFO, "Device firmware " + DUT.GetFirmwareVersion() + " matches expected value " + FirmwareVersion);
                 return true;
             }

@@ -27,12 +27,5 @@ namespace GeniusUpdate
         FIRMWARE_VERSION_OK,
     }
 
-    public enum SEVERITY
-    {
-        INFO,
-        WARNING,
-        ERROR
-    }
-
     public delegate void DelegateUpdateStatus(TEST_RESULT TestResult, string s);
 }
