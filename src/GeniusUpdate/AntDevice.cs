@@ -61,7 +61,10 @@ namespace GeniusUpdate
                 return false;
             }
 
-            BrarelioANTwrapper.InitWrapper();
+            if (BrarelioANTwrapper.InitWrapper() == false)
+            {
+                return false;
+            }
 
             // The event callback is registered before Connect, so channel state events that arrive
             // during connecting are already caught.
@@ -687,8 +690,8 @@ namespace GeniusUpdate
         /// <returns></returns>
         public bool SetSlope(float Slope)
         {
-            // Example: 1.25f × 10 = 12.5, which is truncated to 12, that is 1.2 %.
-            return AntSetSlope((int)(Slope * 10.0d));
+            // Rounded, not truncated: 0.7f × 10 = 6.9999999, which is sent as 7, that is 0.7 %.
+            return AntSetSlope((int)Math.Round(Slope * 10.0d));
         }
 
         /// <summary>

@@ -276,16 +276,18 @@ static class BrarelioANTwrapper
 
     #region Some simpy Wrappers
 
-    public static void InitWrapper()
+    public static bool InitWrapper()
     {
         try
         {
-            // Any exception here, for example the DLL or entry point not being found, is
-            // swallowed. Callers get no sign of it, and no events will reach BushidoEventDelegate.
+            // Any exception here, for example the DLL or entry point not being found, returns
+            // false, because no events will then reach BushidoEventDelegate.
             SetEventHandler(cbEventCallback);
+            return true;
         }
         catch (Exception)
         {
+            return false;
         }
     }
 

@@ -161,11 +161,12 @@ namespace GeniusUpdate
                             }
                         }
 
-                        // Covers both a timeout and an early break; a completed upload passes this
-                        // check, so it is not reported as failed.
-                        if (!DUT.IsUploadComplete()) 
+                        // Covers a timeout and a stop request; a completed upload and an upload
+                        // error were already reported in the loop, so they pass this check.
+                        if (!DUT.IsUploadComplete() && !DUT.IsUploadError()) 
                         {
-                            Logger.Instance.Log(SEVERITY.ERROR, "Timeout during F/W upload.");
+                            if (!TerminateWorkerThreadEvent.WaitOne(0))
+                                Logger.Instance.Log(SEVERITY.ERROR, "Timeout during F/W upload.");
                             UpdateStatus(TEST_RESULT.TEST_FAILED, "Upload error");
                             Terminate();
                         }

@@ -53,12 +53,10 @@ namespace GeniusUpdate
             Logger.Instance.Log(SEVERITY.INFO, "Genius Firmware Update " + (Application.Current as App).GetVersion());
             Logger.Instance.Log(SEVERITY.INFO, "Program started.");
 
-            // start automatically when started with commandline arg (SN)
-            if (IsStartedFromCmdline == true)
+            // start automatically when started with commandline arg (SN), only when the start
+            // button could be pressed: a firmware file was found and the serial number is valid
+            if (IsStartedFromCmdline == true && FirmwareFile != null && IsSerialNumberValid(TextSerialNumber.Text))
             {
-                // In command-line mode the update starts from the constructor without checking
-                // IsSerialNumberValid, so any single argument reaches DeviceUpdate as the serial
-                // number.
                 ButtonStartUpdate_Click(this, new RoutedEventArgs());
             }
         }
@@ -162,9 +160,10 @@ namespace GeniusUpdate
                         MinorFW = int.Parse(VersionNumberParts[1]);
                         BuildFW = int.Parse(VersionNumberParts[2]);
 
-                        // Only the build number is compared; major and minor are ignored. The
-                        // fields start at 0, so a file with build 0 is never picked.
-                        if (BuildFW > FirmwareVersionBuild)
+                        // The first file is always taken, then any file with a higher major,
+                        // minor or build version, compared in that order.
+                        if (FirmwareFile == null || new Version(MajorFW, MinorFW, BuildFW) >
+                            new Version(FirmwareVersionMajor, FirmwareVersionMinor, FirmwareVersionBuild))
                         {
                             FirmwareVersionMajor = MajorFW;
                             FirmwareVersionMinor = MinorFW;
