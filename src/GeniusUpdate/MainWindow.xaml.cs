@@ -54,8 +54,9 @@ namespace GeniusUpdate
             Logger.Instance.Log(SEVERITY.INFO, "Program started.");
 
             // start automatically when started with commandline arg (SN), only when the start
-            // button could be pressed: a firmware file was found and the serial number is valid
-            if (IsStartedFromCmdline == true && FirmwareFile != null && IsSerialNumberValid(TextSerialNumber.Text))
+            // button could be pressed: InitControls and TextSerialNumber_TextChanged enable it
+            // for a found firmware file and a valid serial number
+            if (IsStartedFromCmdline == true && ButtonStartUpdate.IsEnabled)
             {
                 ButtonStartUpdate_Click(this, new RoutedEventArgs());
             }
