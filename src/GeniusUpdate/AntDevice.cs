@@ -619,7 +619,7 @@ namespace GeniusUpdate
             switch (CalibrationState)
             {
                 case cal_states.CAL_RET_STOPPED:
-                case cal_states.CAL_RET_CAL_RET_ERR_CADENCE:
+                case cal_states.CAL_RET_ERR_CADENCE:
                 case cal_states.CAL_RET_ERR_SPEED:
                 case cal_states.CAL_RET_ERR_TIMEOUT:
                 case cal_states.CAL_RET_ERR_TORQUE:

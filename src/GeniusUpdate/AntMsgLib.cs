@@ -321,7 +321,7 @@ static class BrarelioANTwrapper
                 return "UNCALIBRATED";
             case cal_states.CAL_RET_ERR_VALUES:
                 return "VALUE ERROR";
-            case cal_states.CAL_RET_CAL_RET_ERR_CADENCE:
+            case cal_states.CAL_RET_ERR_CADENCE:
                 return "CADANCE ERROR";
             case cal_states.CAL_RET_ERR_SPEED:
                 return "SPEED ERROR";

@@ -14,7 +14,7 @@ namespace GeniusUpdate.Tests
             Assert.Equal("CALIBRATED", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_CALIBRATED));
             Assert.Equal("UNCALIBRATED", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_UNCALIBRATED));
             Assert.Equal("VALUE ERROR", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_ERR_VALUES));
-            Assert.Equal("CADANCE ERROR", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_CAL_RET_ERR_CADENCE));
+            Assert.Equal("CADANCE ERROR", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_ERR_CADENCE));
             Assert.Equal("SPEED ERROR", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_ERR_SPEED));
             Assert.Equal("TIMEOUT ERROR", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_ERR_TIMEOUT));
             Assert.Equal("TORQUE ERROR", BrarelioANTwrapper.GetCalStateText(cal_states.CAL_RET_ERR_TORQUE));
