@@ -60,10 +60,7 @@ public enum bush_prog_defs
 public struct bushido_program
 {
     public program_header header;
-    /// <summary>
-    /// SizeConst matches NUM_SEGS (99); change both together.
-    /// </summary>
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 99)]
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)bush_prog_defs.NUM_SEGS)]
     public program_data[] data;
 }
 
